@@ -860,6 +860,91 @@ namespace BACnet
 
             return len;
         }
+
+        /// <summary>
+        /// Reads a ReadPropertyMultiple complex ACK: sets Name and Description from it and returns
+        /// each property that it answers with a character string. A property answered with an
+        /// error, or not answered, leaves its field as it was.
+        /// </summary>
+        public virtual unsafe Dictionary<BACNET_PROPERTY_ID, string> DecodeReadPropertyMultiple(byte[] BIPbuff)
+        {
+            Dictionary<BACNET_PROPERTY_ID, string> values = new Dictionary<BACNET_PROPERTY_ID, string>();
+            if (BIPbuff == null || BIPbuff.Length < 6 || BIPbuff[0] != 0x81 || BIPbuff[4] != 0x01)
+            {
+                return values; //Not BACnet IP
+            }
+            int limit = Math.Min((BIPbuff[2] << 8) + BIPbuff[3], BIPbuff.Length);
+            if (!BACnetInvoke.AddressFits(BIPbuff, 5, limit))
+            {
+                return values;
+            }
+            BACNET_ADDRESS src = new BACNET_ADDRESS();
+            BACNET_ADDRESS dst = new BACNET_ADDRESS();
+            char* text = stackalloc char[514];
+            fixed (byte* buff = &BIPbuff[0])
+            {
+                int s = 5 + BACNET_ADDRESS.DecodeAddress(&buff[5], ref dst, ref src);
+                //APDU: Complex ACK, Invoke Id, Service
+                if (s + 3 > limit ||
+                    buff[s] != (byte)BacnetMessages.PDU_TYPE.PDU_TYPE_COMPLEX_ACK ||
+                    buff[s + 2] != (byte)BacnetMessages.SERVICE_CONFIRMED.SERVICE_CONFIRMED_READ_PROP_MULTIPLE)
+                {
+                    return values;
+                }
+                s += 3;
+
+                //Depth 1: inside the list of results [1]; depth 2: inside a value [4] or an error [5]
+                int depth = 0;
+                uint property = 0;
+                while (s < limit)
+                {
+                    byte tag_number;
+                    uint len_value;
+                    bool context = (buff[s] & 8) != 0;
+                    int len = Bacdcode.decode_tag_number_and_value(&buff[s], &tag_number, &len_value);
+                    if (context && Bacdcode.decode_is_opening_tag_number(&buff[s], tag_number))
+                    {
+                        depth++;
+                        len_value = 0;
+                    }
+                    else if (context && Bacdcode.decode_is_closing_tag_number(&buff[s], tag_number))
+                    {
+                        depth--;
+                        len_value = 0;
+                    }
+                    else if (!context && tag_number == (byte)BACNET_APPLICATION_TAGS.BACNET_APPLICATION_TAG_BOOLEAN)
+                    {
+                        len_value = 0;  //the value is in the tag
+                    }
+                    if (s + len + len_value > limit)
+                    {
+                        break;
+                    }
+                    if (context && depth == 1 && tag_number == 2)
+                    {
+                        Bacdcode.decode_enumerated(&buff[s + len], len_value, &property);
+                    }
+                    else if (!context && depth == 2 && len_value > 0 &&
+                        tag_number == (byte)BACNET_APPLICATION_TAGS.BACNET_APPLICATION_TAG_CHARACTER_STRING)
+                    {
+                        int chars = Bacdcode.decode_character_string(&buff[s + len], len_value, text);
+                        values[(BACNET_PROPERTY_ID)property] = new string(text, 0, chars - 1);
+                    }
+                    s += len + (int)len_value;
+                }
+            }
+
+            string value;
+            if (values.TryGetValue(BACNET_PROPERTY_ID.PROP_OBJECT_NAME, out value))
+            {
+                this.Name = value;
+            }
+            if (values.TryGetValue(BACNET_PROPERTY_ID.PROP_DESCRIPTION, out value))
+            {
+                this.Description = value;
+            }
+            return values;
+        }
     }
 }
 namespace BACnet
@@ -889,6 +974,71 @@ namespace BACnet
             BIPbuff[10] = 0x10;         //Application Layer : Unconfirmed Request
             BIPbuff[11] = (byte)BacnetMessages.SERVICE_UNCONFIRMED.SERVICE_UNCONFIRMED_WHO_IS;
             return 12;
+        }
+
+        /// <summary>
+        /// Reads an I-Am into a new device; null for any other frame.
+        /// </summary>
+        public static unsafe BACnetDevice DecodeIAm(byte[] BIPbuff, string ip)
+        {
+            if (BIPbuff == null || BIPbuff.Length < 6 || BIPbuff[0] != 0x81 ||
+                (BIPbuff[1] != 0x0a && BIPbuff[1] != 0x0b) || BIPbuff[4] != 0x01)
+            {
+                return null; //Not BACnet IP
+            }
+            int limit = Math.Min((BIPbuff[2] << 8) + BIPbuff[3], BIPbuff.Length);
+            if (!BACnetInvoke.AddressFits(BIPbuff, 5, limit))
+            {
+                return null;
+            }
+            BACNET_ADDRESS src = new BACNET_ADDRESS();          //Kept when the frame has no source
+            BACNET_ADDRESS dst = new BACNET_ADDRESS();
+            fixed (byte* buff = &BIPbuff[0])
+            {
+                int s = 5 + BACNET_ADDRESS.DecodeAddress(&buff[5], ref dst, ref src);
+                //APDU: Unconfirmed Request, I-Am, then the device's Object Identifier (tag and 4 octets)
+                byte tag_number;
+                uint len_value;
+                if (s + 7 > limit ||
+                    buff[s] != (byte)BacnetMessages.PDU_TYPE.PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST ||
+                    buff[s + 1] != (byte)BacnetMessages.SERVICE_UNCONFIRMED.SERVICE_UNCONFIRMED_I_AM ||
+                    Bacdcode.decode_tag_number_and_value(&buff[s + 2], &tag_number, &len_value) != 1 ||
+                    tag_number != (byte)BACNET_APPLICATION_TAGS.BACNET_APPLICATION_TAG_OBJECT_ID || len_value != 4)
+                {
+                    return null;
+                }
+                ushort object_type;
+                uint instance;
+                Bacdcode.decode_object_id(&buff[s + 3], &object_type, &instance);
+                if (object_type != (ushort)BACNET_OBJECT_TYPE.OBJECT_DEVICE)
+                {
+                    return null;
+                }
+                return new BACnetDevice(instance, src, ip);
+            }
+        }
+
+        public override Dictionary<BACNET_PROPERTY_ID, string> DecodeReadPropertyMultiple(byte[] BIPbuff)
+        {
+            Dictionary<BACNET_PROPERTY_ID, string> values = base.DecodeReadPropertyMultiple(BIPbuff);
+            string value;
+            if (values.TryGetValue(BACNET_PROPERTY_ID.PROP_VENDOR_NAME, out value))
+            {
+                this.Vendor = value;
+            }
+            if (values.TryGetValue(BACNET_PROPERTY_ID.PROP_MODEL_NAME, out value))
+            {
+                this.Model = value;
+            }
+            if (values.TryGetValue(BACNET_PROPERTY_ID.PROP_FIRMWARE_REVISION, out value))
+            {
+                this.Firmware = value;
+            }
+            if (values.TryGetValue(BACNET_PROPERTY_ID.PROP_APPLICATION_SOFTWARE_VERSION, out value))
+            {
+                this.Software = value;
+            }
+            return values;
         }
 
         public BACnetDevice(uint instance, BACNET_ADDRESS addr, string ip)
@@ -1178,7 +1328,7 @@ namespace BACnet
             return null;
         }
 
-        private static bool AddressFits(byte[] buff, int offset, int limit)
+        internal static bool AddressFits(byte[] buff, int offset, int limit)
         {
             if (offset >= limit)
             {
@@ -1258,6 +1408,177 @@ namespace BACnet
                 return GetObject((byte)invoke_id);
             }
             return null;
+        }
+    }
+}
+
+namespace BACnet
+{
+    //Integers in network byte order: most significant octet first
+    unsafe class Bacint
+    {
+        public static int encode_unsigned16(byte* apdu, ushort value)
+        {
+            apdu[0] = (byte)(value >> 8);
+            apdu[1] = (byte)value;
+            return 2;
+        }
+
+        public static int encode_unsigned24(byte* apdu, uint value)
+        {
+            apdu[0] = (byte)(value >> 16);
+            apdu[1] = (byte)(value >> 8);
+            apdu[2] = (byte)value;
+            return 3;
+        }
+
+        public static int encode_unsigned32(byte* apdu, uint value)
+        {
+            apdu[0] = (byte)(value >> 24);
+            apdu[1] = (byte)(value >> 16);
+            apdu[2] = (byte)(value >> 8);
+            apdu[3] = (byte)value;
+            return 4;
+        }
+
+        public static int encode_signed8(byte* apdu, char value)
+        {
+            apdu[0] = (byte)value;
+            return 1;
+        }
+
+        public static int encode_signed16(byte* apdu, short value)
+        {
+            return encode_unsigned16(apdu, (ushort)value);
+        }
+
+        public static int encode_signed24(byte* apdu, int value)
+        {
+            return encode_unsigned24(apdu, (uint)value);
+        }
+
+        public static int encode_signed32(byte* apdu, int value)
+        {
+            return encode_unsigned32(apdu, (uint)value);
+        }
+
+        public static int decode_unsigned16(byte* apdu, ushort* value)
+        {
+            *value = (ushort)((apdu[0] << 8) | apdu[1]);
+            return 2;
+        }
+
+        public static int decode_unsigned24(byte* apdu, uint* value)
+        {
+            *value = ((uint)apdu[0] << 16) | ((uint)apdu[1] << 8) | apdu[2];
+            return 3;
+        }
+
+        public static int decode_unsigned32(byte* apdu, uint* value)
+        {
+            *value = ((uint)apdu[0] << 24) | ((uint)apdu[1] << 16) | ((uint)apdu[2] << 8) | apdu[3];
+            return 4;
+        }
+    }
+}
+namespace BACnet
+{
+    //Values of ANSI/ASHRAE 135
+    public enum BACNET_OBJECT_TYPE
+    {
+        OBJECT_DEVICE = 8
+    }
+
+    public enum BACNET_PROPERTY_ID
+    {
+        PROP_APPLICATION_SOFTWARE_VERSION = 12,
+        PROP_DESCRIPTION = 28,
+        PROP_FIRMWARE_REVISION = 44,
+        PROP_MODEL_NAME = 70,
+        PROP_OBJECT_IDENTIFIER = 75,
+        PROP_OBJECT_LIST = 76,
+        PROP_OBJECT_NAME = 77,
+        PROP_VENDOR_NAME = 121
+    }
+
+    public enum BACNET_APPLICATION_TAGS
+    {
+        BACNET_APPLICATION_TAG_BOOLEAN = 1,
+        BACNET_APPLICATION_TAG_UNSIGNED_INT = 2,
+        BACNET_APPLICATION_TAG_SIGNED_INT = 3,
+        BACNET_APPLICATION_TAG_REAL = 4,
+        BACNET_APPLICATION_TAG_DOUBLE = 5,
+        BACNET_APPLICATION_TAG_CHARACTER_STRING = 7,
+        BACNET_APPLICATION_TAG_ENUMERATED = 9,
+        BACNET_APPLICATION_TAG_OBJECT_ID = 12
+    }
+
+    public class BacnetMessages
+    {
+        //The PDU type is the high nibble of the APDU's first octet
+        public enum PDU_TYPE
+        {
+            PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST = 0x10,
+            PDU_TYPE_COMPLEX_ACK = 0x30
+        }
+
+        public enum SERVICE_CONFIRMED
+        {
+            SERVICE_CONFIRMED_READ_PROPERTY = 12,
+            SERVICE_CONFIRMED_READ_PROP_MULTIPLE = 14,
+            SERVICE_CONFIRMED_WRITE_PROPERTY = 15
+        }
+
+        public enum SERVICE_UNCONFIRMED
+        {
+            SERVICE_UNCONFIRMED_I_AM = 0,
+            SERVICE_UNCONFIRMED_WHO_IS = 8
+        }
+    }
+}
+namespace BACnet
+{
+    struct BACNET_OBJECT_ID
+    {
+        public uint type;
+        public uint instance;
+    }
+
+    struct BACNET_APPLICATION_VALUE
+    {
+        public BACNET_OBJECT_ID Object_Id;
+    }
+
+    struct BACNET_APPLICATION_DATA_VALUE
+    {
+        public bool context_specific;
+        public byte context_tag;
+        public byte tag;
+        public BACNET_APPLICATION_VALUE type;
+    }
+
+    unsafe class Bacapp
+    {
+        //Encodes the value by its tag; context tagged with context_tag when context_specific
+        public static int bacapp_encode_data(byte* apdu, BACNET_APPLICATION_DATA_VALUE* value)
+        {
+            int len = 0;
+
+            if (value->tag == (byte)BACNET_APPLICATION_TAGS.BACNET_APPLICATION_TAG_OBJECT_ID)
+            {
+                if (value->context_specific)
+                {
+                    len = Bacdcode.encode_context_object_id(apdu, value->context_tag,
+                        (ushort)value->type.Object_Id.type, value->type.Object_Id.instance);
+                }
+                else
+                {
+                    len = Bacdcode.encode_application_object_id(apdu,
+                        (int)value->type.Object_Id.type, value->type.Object_Id.instance);
+                }
+            }
+
+            return len;
         }
     }
 }
