@@ -82,7 +82,6 @@ namespace CommunicationSettings
             sortOrder = (e.Column == sortColumn && sortOrder == SortOrder.Ascending) ? SortOrder.Descending : SortOrder.Ascending;
             sortColumn = e.Column;
             listDevices.ListViewItemSorter = new ListViewItemComparer3(sortColumn, sortOrder);
-            listDevices.Sort();
         }
     }
 }
