@@ -869,21 +869,16 @@ namespace BACnet
         public virtual unsafe Dictionary<BACNET_PROPERTY_ID, string> DecodeReadPropertyMultiple(byte[] BIPbuff)
         {
             Dictionary<BACNET_PROPERTY_ID, string> values = new Dictionary<BACNET_PROPERTY_ID, string>();
-            if (BIPbuff == null || BIPbuff.Length < 6 || BIPbuff[0] != 0x81 || BIPbuff[4] != 0x01)
-            {
-                return values; //Not BACnet IP
-            }
-            int limit = Math.Min((BIPbuff[2] << 8) + BIPbuff[3], BIPbuff.Length);
-            if (!BACnetInvoke.AddressFits(BIPbuff, 5, limit))
+            BACNET_ADDRESS src = new BACNET_ADDRESS();
+            int limit;
+            int s = BACnetInvoke.DecodeApduOffset(BIPbuff, ref src, out limit);
+            if (s < 0)
             {
                 return values;
             }
-            BACNET_ADDRESS src = new BACNET_ADDRESS();
-            BACNET_ADDRESS dst = new BACNET_ADDRESS();
             char* text = stackalloc char[514];
             fixed (byte* buff = &BIPbuff[0])
             {
-                int s = 5 + BACNET_ADDRESS.DecodeAddress(&buff[5], ref dst, ref src);
                 //APDU: Complex ACK, Invoke Id, Service
                 if (s + 3 > limit ||
                     buff[s] != (byte)BacnetMessages.PDU_TYPE.PDU_TYPE_COMPLEX_ACK ||
@@ -981,21 +976,15 @@ namespace BACnet
         /// </summary>
         public static unsafe BACnetDevice DecodeIAm(byte[] BIPbuff, string ip)
         {
-            if (BIPbuff == null || BIPbuff.Length < 6 || BIPbuff[0] != 0x81 ||
-                (BIPbuff[1] != 0x0a && BIPbuff[1] != 0x0b) || BIPbuff[4] != 0x01)
-            {
-                return null; //Not BACnet IP
-            }
-            int limit = Math.Min((BIPbuff[2] << 8) + BIPbuff[3], BIPbuff.Length);
-            if (!BACnetInvoke.AddressFits(BIPbuff, 5, limit))
+            BACNET_ADDRESS src = new BACNET_ADDRESS();          //Kept when the frame has no source
+            int limit;
+            int s = BACnetInvoke.DecodeApduOffset(BIPbuff, ref src, out limit);
+            if (s < 0 || (BIPbuff[1] != 0x0a && BIPbuff[1] != 0x0b))
             {
                 return null;
             }
-            BACNET_ADDRESS src = new BACNET_ADDRESS();          //Kept when the frame has no source
-            BACNET_ADDRESS dst = new BACNET_ADDRESS();
             fixed (byte* buff = &BIPbuff[0])
             {
-                int s = 5 + BACNET_ADDRESS.DecodeAddress(&buff[5], ref dst, ref src);
                 //APDU: Unconfirmed Request, I-Am, then the device's Object Identifier (tag and 4 octets)
                 byte tag_number;
                 uint len_value;
@@ -1328,7 +1317,7 @@ namespace BACnet
             return null;
         }
 
-        internal static bool AddressFits(byte[] buff, int offset, int limit)
+        private static bool AddressFits(byte[] buff, int offset, int limit)
         {
             if (offset >= limit)
             {
@@ -1361,6 +1350,27 @@ namespace BACnet
                 }
             }
             return true;
+        }
+
+        /* return the offset of the APDU in a BACnet/IP frame and its source in src, or -1;
+           limit is where the frame ends */
+        internal static unsafe int DecodeApduOffset(byte[] BIPbuff, ref BACNET_ADDRESS src, out int limit)
+        {
+            limit = 0;
+            if (BIPbuff == null || BIPbuff.Length < 6 || BIPbuff[0] != 0x81 || BIPbuff[4] != 0x01)
+            {
+                return -1; //Not BACnet IP
+            }
+            limit = Math.Min((BIPbuff[2] << 8) + BIPbuff[3], BIPbuff.Length);
+            if (!AddressFits(BIPbuff, 5, limit))
+            {
+                return -1;
+            }
+            BACNET_ADDRESS dst = new BACNET_ADDRESS();
+            fixed (byte* BuffPointer = &BIPbuff[0])
+            {
+                return 5 + BACNET_ADDRESS.DecodeAddress(&BuffPointer[5], ref dst, ref src);
+            }
         }
 
         public static unsafe int DecodeInvokeId(byte[] BIPbuff)
