@@ -89,6 +89,15 @@ namespace CommunicationSettings.Tests
             device.DecodeReadPropertyMultiple(ack);
             Assert.Equal(new[] { "Boiler", "Acme", "M1X", "kept", "2.0.1", "kept" },
                 new[] { device.Name, device.Vendor, device.Model, device.Firmware, device.Software, device.Description });
+
+            // A character string of no octets, not even its character set, gives no characters.
+            char[] text = { 'k' };
+            fixed (byte* p = ack)
+            fixed (char* t = text)
+            {
+                Assert.Equal(0, Bacdcode.decode_character_string(p, 0, t));
+            }
+            Assert.Equal('k', text[0]);
         }
 
         [Fact]

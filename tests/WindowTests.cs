@@ -55,9 +55,10 @@ namespace CommunicationSettings.Tests
                     Application.DoEvents();
                     Thread.Sleep(20);
                 }
+                // The devices answer in any order.
                 Assert.Equal(new[] {
                     "127.0.0.2|10|Boiler 1|Acme|B-200|1.4|2.0.1|Basement boiler",
-                    "127.0.0.3|9|Chiller|Polar|C-9|3.1|7|" }, Rows(form));
+                    "127.0.0.3|9|Chiller|Polar|C-9|3.1|7|" }, Rows(form).OrderBy(row => row));
                 Assert.Contains("2", form.labelStatus.Text);
                 form.Close();
             }
@@ -73,9 +74,9 @@ namespace CommunicationSettings.Tests
         {
             MainForm form = new MainForm();
             form.Show();
-            foreach (var row in new[] { new { Instance = 10u, Name = "b" }, new { Instance = 9u, Name = "c" }, new { Instance = 100u, Name = "a" } })
+            foreach (var row in new[] { new { Instance = 10u, Name = "b", IP = "127.0.0.2" }, new { Instance = 9u, Name = "c", IP = "127.0.0.4" }, new { Instance = 100u, Name = "a", IP = "127.0.0.3" } })
             {
-                BACnetDevice device = new BACnetDevice(row.Instance, new BACNET_ADDRESS(), "127.0.0.2");
+                BACnetDevice device = new BACnetDevice(row.Instance, new BACNET_ADDRESS(), row.IP);
                 device.Name = row.Name;
                 form.DeviceFound(device);
             }
@@ -86,6 +87,8 @@ namespace CommunicationSettings.Tests
             Assert.Equal(new[] { "100", "10", "9" }, form.listDevices.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
             form.ColumnClicked(form.listDevices, new ColumnClickEventArgs(2));
             Assert.Equal(new[] { "a", "b", "c" }, form.listDevices.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text));
+            form.ColumnClicked(form.listDevices, new ColumnClickEventArgs(0));
+            Assert.Equal(new[] { "127.0.0.2", "127.0.0.3", "127.0.0.4" }, form.listDevices.Items.Cast<ListViewItem>().Select(i => i.Text));
             form.Close();
         }
     }

@@ -583,7 +583,7 @@ namespace BACnet
             {
                 len_value = (514 - 2);
             }
-            for (int i = 0; i < (len_value - 1); i++)
+            for (int i = 0; i < ((int)len_value - 1); i++)
             {
                 char_string[i] = (char)apdu[1 + i];
             }

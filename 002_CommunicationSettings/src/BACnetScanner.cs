@@ -146,7 +146,14 @@ namespace CommunicationSettings
                 
             }
             // This runs even after an exception, because the catch above swallows every failure.
-            bacNetForm.Invoke(bacNetFinish);
+            try
+            {
+                bacNetForm.Invoke(bacNetFinish);
+            }
+            catch (InvalidOperationException)
+            {
+                // The form was closed during the scan, so there is no one to tell.
+            }
         }
     }
 }

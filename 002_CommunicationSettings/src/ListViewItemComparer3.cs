@@ -27,7 +27,7 @@ namespace CommunicationSettings
             int returnVal = -1;
             if (col == 0)
             {
-                returnVal = -1;
+                returnVal = String.Compare(((ListViewItem)x).Text, ((ListViewItem)y).Text);
             }
             else if (col == 1)
             {
