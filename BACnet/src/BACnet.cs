@@ -184,8 +184,7 @@ namespace BACnet
 
         public static int decode_tag_number_and_value(byte* apdu, byte* tag_number, uint* value)
         {
-            int len = 1;
-            len = decode_tag_number(apdu, tag_number);
+            int len = decode_tag_number(apdu, tag_number);
             if (IS_EXTENDED_VALUE(*apdu))
             {   //additional octets for extended value
                 ushort value16;
@@ -221,7 +220,7 @@ namespace BACnet
             {
                 if (value != null)
                 {
-                    *value = (uint)0;
+                    *value = 0;
                 }
             }
             else if (IS_CLOSING_TAG(*apdu))
@@ -316,11 +315,11 @@ namespace BACnet
             len = encode_tag(apdu, tag_number, true, 1);
             if (boolean_value)
             {
-                apdu[len] = (byte)1;
+                apdu[len] = 1;
             }
             else
             {
-                apdu[len] = (byte)0;
+                apdu[len] = 0;
             }
             len++;
 
@@ -603,7 +602,7 @@ namespace BACnet
 
             len = Bacint.decode_unsigned32(apdu, &value2);
             *object_type = (ushort)((value2 >> 22) & 0x3FF);
-            *instance = (uint)(value2 & 0x3FFFFF);
+            *instance = value2 & 0x3FFFFF;
 
             return len;
         }
@@ -1380,8 +1379,7 @@ namespace BACnet
             {
                 return -1; //Not BACnet IP
             }
-            int Lbuff = (BIPbuff[2] << 8) + BIPbuff[3];
-            int limit = Math.Min(Lbuff, BIPbuff.Length);
+            int limit = Math.Min((BIPbuff[2] << 8) + BIPbuff[3], BIPbuff.Length);
             BACNET_ADDRESS src = new BACNET_ADDRESS();          //Some default form BACnet
             BACNET_ADDRESS dst = new BACNET_ADDRESS();          //Dest unknown
 
@@ -1407,7 +1405,7 @@ namespace BACnet
             {
                 return (-1);
             }
-            return ((int)BIPbuff[s]);
+            return BIPbuff[s];
         }
 
         public static BACnetObject GetObjectByInvoke(byte[] BIPbuff)

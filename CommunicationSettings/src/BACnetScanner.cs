@@ -17,12 +17,10 @@ namespace CommunicationSettings
         /// </summary>
         public static Thread BACnetScanDevices(Form form, Delegate method, Delegate finishOK)
         {
-            Thread scanner = null;
             bacNetForm = form;
             bacNetMethod = method;
             bacNetFinish = finishOK;
-            ThreadStart serverStart = new ThreadStart(bacNetScan);
-            scanner = new Thread(serverStart);
+            Thread scanner = new Thread(bacNetScan);
             scanner.Start(); 
             return scanner;
         }
@@ -41,8 +39,7 @@ namespace CommunicationSettings
                 if (Communication.Configuration.Current.BroadcastIPs == null ||
                     Communication.Configuration.Current.BroadcastIPs.Length == 0)
                 {
-                    Communication.CurrentConfiguration cc = Communication.Configuration.Current;
-                    cc.BroadcastIPs = new string[]{"255.255.255.255"};
+                    Communication.Configuration.Current.BroadcastIPs = new string[]{"255.255.255.255"};
                 }
 
                 foreach (string ip in Communication.Configuration.Current.BroadcastIPs)
