@@ -597,12 +597,12 @@ namespace BACnet
         //Object types 128-1023 may be defined by the manufacturer as proprietary object types
         public static int decode_object_id(byte* apdu, ushort* object_type, uint* instance)
         {
-            uint value2 = 0;
+            uint value = 0;
             int len = 0;
 
-            len = Bacint.decode_unsigned32(apdu, &value2);
-            *object_type = (ushort)((value2 >> 22) & 0x3FF);
-            *instance = value2 & 0x3FFFFF;
+            len = Bacint.decode_unsigned32(apdu, &value);
+            *object_type = (ushort)((value >> 22) & 0x3FF);
+            *instance = value & 0x3FFFFF;
 
             return len;
         }
@@ -812,10 +812,10 @@ namespace BACnet
         public string Name;
         public string Description;
 
-        public BACnetObject(BACnet.BACNET_OBJECT_TYPE t, uint i, BACNET_ADDRESS addr)
+        public BACnetObject(BACnet.BACNET_OBJECT_TYPE type, uint instance, BACNET_ADDRESS addr)
         {
-            this.Type = t;
-            this.Instance = i;
+            this.Type = type;
+            this.Instance = instance;
             this.Address = addr;
         }
 
