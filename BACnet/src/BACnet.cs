@@ -766,7 +766,7 @@ namespace BACnet
         public static unsafe int DecodeAddress(byte* BIPbuff, ref BACNET_ADDRESS dst, ref BACNET_ADDRESS src)
         {
             int i = 1;
-            if ((*BIPbuff & 32) != 0)
+            if ((*BIPbuff & Bits.BIT5) != 0)
             {
                 dst.net = (ushort)((BIPbuff[i] << 8) + BIPbuff[i + 1]);
                 i += 2;
@@ -778,7 +778,7 @@ namespace BACnet
                     dst.mac[dlen] = BIPbuff[i++];
                 }
             }
-            if ((*BIPbuff & 8) != 0)
+            if ((*BIPbuff & Bits.BIT3) != 0)
             {
                 src.net = (ushort)((BIPbuff[i] << 8) + BIPbuff[i + 1]);
                 i += 2;
@@ -790,7 +790,7 @@ namespace BACnet
                     src.mac[slen] = BIPbuff[i++];
                 }
             }
-            if ((*BIPbuff & 32) != 0)
+            if ((*BIPbuff & Bits.BIT5) != 0)
             {
                 i++;
             }
@@ -894,7 +894,7 @@ namespace BACnet
                 {
                     byte tag_number;
                     uint len_value;
-                    bool context = (buff[s] & 8) != 0;
+                    bool context = (buff[s] & Bits.BIT3) != 0;
                     int len = Bacdcode.decode_tag_number_and_value(&buff[s], &tag_number, &len_value);
                     if (context && Bacdcode.decode_is_opening_tag_number(&buff[s], tag_number))
                     {
@@ -965,7 +965,7 @@ namespace BACnet
             BIPbuff[7] = 0xFF;          //Net
             BIPbuff[8] = 0;             //LEN  0 : Mac Address are in DNET
             BIPbuff[9] = 0xFF;          //HOP COUNT
-            BIPbuff[10] = 0x10;         //Application Layer : Unconfirmed Request
+            BIPbuff[10] = (byte)BacnetMessages.PDU_TYPE.PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST;  //Application Layer : Unconfirmed Request
             BIPbuff[11] = (byte)BacnetMessages.SERVICE_UNCONFIRMED.SERVICE_UNCONFIRMED_WHO_IS;
             return 12;
         }
@@ -1324,7 +1324,7 @@ namespace BACnet
             }
             byte control = buff[offset];
             int i = offset + 1;
-            if ((control & 32) != 0)
+            if ((control & Bits.BIT5) != 0)
             {
                 if (i + 2 >= limit)
                 {
@@ -1336,7 +1336,7 @@ namespace BACnet
                     return false;
                 }
             }
-            if ((control & 8) != 0)
+            if ((control & Bits.BIT3) != 0)
             {
                 if (i + 2 >= limit)
                 {
