@@ -24,7 +24,7 @@ namespace CommunicationSettings
         }
         public int Compare(object x, object y)
         {
-            int returnVal = -1;
+            int returnVal;
             if (col == 0)
             {
                 returnVal = String.Compare(((ListViewItem)x).Text, ((ListViewItem)y).Text);
